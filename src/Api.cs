@@ -17,7 +17,8 @@ namespace RendaLio
 
     internal static class Api
     {
-        public const string Base = "https://scan-service.example/api";
+        // RENDALIO_API points the client at another service, such as the stand-in in stubs/ScanService.
+        public static readonly string Base = Environment.GetEnvironmentVariable("RENDALIO_API") ?? "https://scan-service.example/api";
         public static readonly string Version;
         private static readonly HttpClient Http;
 
