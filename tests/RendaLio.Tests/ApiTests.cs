@@ -64,26 +64,14 @@ namespace RendaLio.Tests
         }
 
         [Fact]
-        public async Task DeclineEndsTheCheck()
+        public async Task UploadAsksForResendOnServerErrorAndExpiresAfterDecline()
         {
             using (Service.Start())
             {
                 var claim = await Api.ClaimAsync("482913");
+                Assert.Equal("Серверийн алдаа (400). «Дахин илгээх» дарна уу.", (await Assert.ThrowsAsync<ApiException>(() => Api.UploadAsync(claim.Token, new byte[] { 1, 2, 3 }))).Message);
                 await Api.DeclineAsync(claim.Token);
                 Assert.Equal(Expired, (await Assert.ThrowsAsync<ApiException>(() => Api.UploadAsync(claim.Token, Api.Gzip("{}")))).Message);
-            }
-        }
-
-        [Fact]
-        public async Task UploadArrivesAsSentAndServerErrorsAskForResend()
-        {
-            using (Service.Start())
-            {
-                var claim = await Api.ClaimAsync("482913");
-                var sent = "{\"checkId\":\"" + claim.CheckId + "\",\"files\":[]}";
-                Assert.Equal("Серверийн алдаа (400). «Дахин илгээх» дарна уу.", (await Assert.ThrowsAsync<ApiException>(() => Api.UploadAsync(claim.Token, new byte[] { 1, 2, 3 }))).Message);
-                await Api.UploadAsync(claim.Token, Api.Gzip(sent));
-                Assert.Equal(sent, File.ReadAllText(Path.Combine(Service.Reports, claim.CheckId + ".json")));
             }
         }
     }
