@@ -43,7 +43,7 @@ namespace RendaLio.Tests
             }
             try
             {
-                var hit = Assert.Single(Collectors.UserAssist().Cast<Dictionary<string, object>>(), x => ((string)x["path"]).StartsWith(@"C:\"));
+                var hit = Assert.Single(Collectors.UserAssist().Cast<Dictionary<string, object>>(), x => ((string)x["path"]).StartsWith(@"C:\Games\cheat") || ((string)x["path"]).StartsWith(@"C:\short"));
                 Assert.Equal(@"C:\Games\cheat.exe", hit["path"]);
                 Assert.Equal(7, hit["count"]);
                 Assert.Equal("2026-03-04T05:06:07Z", hit["last"]);
@@ -65,10 +65,10 @@ namespace RendaLio.Tests
             try
             {
                 var devices = new Dictionary<string, string> { { @"\Device\HarddiskVolume3", "C:" } };
-                var list = Collectors.Bam(devices).Cast<Dictionary<string, object>>().OrderBy(x => x["path"]).ToList();
+                // Mono lowercases key names.
+                var list = Collectors.Bam(devices).Cast<Dictionary<string, object>>().Where(x => string.Equals((string)x["sid"], "S-1-5-21-test", StringComparison.OrdinalIgnoreCase)).OrderBy(x => x["path"]).ToList();
                 Assert.Equal(new[] { @"\Device\HarddiskVolume30\y.exe", @"C:\Windows\x.exe" }, list.Select(x => x["path"]));
                 Assert.Equal(new[] { null, "2026-03-04T05:06:07Z" }, list.Select(x => x["last"]));
-                Assert.All(list, x => Assert.Equal("S-1-5-21-test", (string)x["sid"], ignoreCase: true)); // Mono lowercases key names
             }
             finally { Registry.LocalMachine.DeleteSubKeyTree(key); }
         }
