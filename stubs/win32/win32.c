@@ -28,6 +28,13 @@ struct handle { int pid; };
 
 static BOOL fail(int error) { errno = error; return 0; }
 
+static HANDLE new_handle(int pid)
+{
+    struct handle *h = malloc(sizeof *h);
+    h->pid = pid;
+    return h;
+}
+
 /* UTF-8 to UTF-16 into out (max units with the terminator); returns units written, or -1 when it does not fit. */
 static int to_utf16(const char *s, char16_t *out, size_t max)
 {
@@ -86,9 +93,7 @@ HANDLE OpenProcess(DWORD access, BOOL inherit, DWORD pid)
     char path[PATH_MAX];
     (void)access; (void)inherit;
     if (!exe_path(pid, path)) { errno = ERROR_ACCESS_DENIED; return NULL; }
-    struct handle *h = malloc(sizeof *h);
-    h->pid = pid;
-    return h;
+    return new_handle(pid);
 }
 
 BOOL CloseHandle(HANDLE h)
@@ -130,9 +135,7 @@ HANDLE CreateFileW(const char16_t *name, DWORD access, DWORD share, void *securi
 {
     (void)access; (void)share; (void)security; (void)disposition; (void)flags; (void)template;
     if (!same16(name, u"\\\\.\\C:")) { errno = ERROR_FILE_NOT_FOUND; return (HANDLE)(intptr_t)-1; }
-    struct handle *h = malloc(sizeof *h);
-    h->pid = -1;
-    return h;
+    return new_handle(-1);
 }
 
 /* This volume keeps no change journal, as a Windows volume whose journal is off. */
